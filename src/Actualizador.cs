@@ -81,13 +81,13 @@ public static class Actualizador
         using (var resp = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead))
         {
             resp.EnsureSuccessStatusCode();
-            await using var fs = File.Create(nuevo);
+            using var fs = File.Create(nuevo);
             await resp.Content.CopyToAsync(fs);
         }
         string real;
         // Hashes the file as written to disk, so a truncated or altered copy is caught before it
         // replaces anything.
-        await using (var fs = File.OpenRead(nuevo)) real = Convert.ToHexString(await SHA256.HashDataAsync(fs)).ToLowerInvariant();
+        using (var fs = File.OpenRead(nuevo)) real = Convert.ToHexString(await SHA256.HashDataAsync(fs)).ToLowerInvariant();
         if (real != hash) { File.Delete(nuevo); return false; } // corrupta o manipulada: se descarta
 
         var viejo = exe + ".old";
@@ -95,9 +95,9 @@ public static class Actualizador
         // first.
         if (File.Exists(viejo)) File.Delete(viejo);
         File.Move(exe, viejo);   // Windows permite renombrar un exe en ejecución, pero no sobreescribirlo
-        // If this move fails, the running exe is already at .old and nothing sits at the original
-        // path.
-        File.Move(nuevo, exe);
+        // Si no se puede poner el nuevo, vuelve el que corre: la ruta nunca queda sin programa.
+        try { File.Move(nuevo, exe); }
+        catch { File.Move(viejo, exe); throw; }
         Config.Historial("Actualizado a la versión " + ver);
         // En sistema el servicio relanza al instante con el exe nuevo; así no se eternizan dos
         // copias (un «Instalar» a la vez) y lo nuevo entra a tiempo.

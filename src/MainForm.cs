@@ -75,7 +75,7 @@ public sealed class MainForm : Form
         this.arrancarOculto = arrancarOculto;
         // k is fixed once from the DPI at construction. Every bound below is computed through S
         // with this value and is never recomputed.
-        k = DeviceDpi / 96f;
+        using (var gDpi = CreateGraphics()) k = gDpi.DpiX / 96f;
 
         Text = $"{AppInfo.Name} · Conectando";
         Icon = Theme.AppIcon();
@@ -726,7 +726,7 @@ public sealed class MainForm : Form
             using var path = new GraphicsPath();
             // Three corners are rounded at S(16) and the tail corner at S(4). For the user's own
             // messages the tail is bottom-right, and for received ones it is bottom-left.
-            float r1 = mio ? a : a, r2 = a, br = mio ? a : aCola, bl = mio ? aCola : a;
+            float r1 = mio ? a : a, r2 = a, br = mio ? aCola : a, bl = mio ? a : aCola;
             path.AddArc(r.X, r.Y, r1 * 2, r1 * 2, 180, 90);
             path.AddArc(r.Right - r2 * 2, r.Y, r2 * 2, r2 * 2, 270, 90);
             path.AddArc(r.Right - br * 2, r.Bottom - br * 2, br * 2, br * 2, 0, 90);
