@@ -71,11 +71,12 @@ public static class Config
         {
             if (!File.Exists(archivo)) return false;
             using var doc = JsonDocument.Parse(File.ReadAllText(archivo));
-            Id = doc.RootElement.GetProperty("id").GetString() ?? "";
+            var id = doc.RootElement.GetProperty("id").GetString() ?? "";
+            // A file whose id is empty counts as missing and leaves Id and Secret as they were.
+            if (id == "") return false;
+            Id = id;
             Secret = doc.RootElement.GetProperty("secret").GetString() ?? "";
-            // A file whose id is empty counts as missing, although Secret has already been
-            // overwritten by then.
-            return Id != "";
+            return true;
         }
         catch { return false; }
     }
