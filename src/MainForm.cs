@@ -43,7 +43,7 @@ public sealed class MainForm : Form
     private readonly Timer segundero = new() { Interval = 1000 };
     private readonly ContextMenuStrip menu;
     private SessionBar? barra;
-    private bool saliendo;
+    private bool saliendo, cargado;
 
     /// <summary>
     /// Scales a 96-DPI design value to the window's DPI and rounds it. At 144 DPI k is 1.5, so
@@ -508,11 +508,25 @@ public sealed class MainForm : Form
     // junto al reloj y la ventana aparece sola cuando un técnico se conecta.
     protected override void SetVisibleCore(bool value)
     {
-        // Hidden start: the handle is created anyway so that Ui's BeginInvoke works while the
-        // window is not visible. Later Show calls find the handle already created and go through
-        // normally.
-        if (arrancarOculto && !IsHandleCreated) { CreateHandle(); value = false; }
+        // Hidden start: the first show is skipped, but the handle is created anyway so that Ui's
+        // BeginInvoke works while the window is not visible, and Load runs now, so that the engine
+        // starts. Later Show calls go through normally. (CreateGraphics in the constructor has
+        // already created the handle.)
+        if (arrancarOculto && value && !cargado)
+        {
+            if (!IsHandleCreated) CreateHandle();
+            OnLoad(EventArgs.Empty);
+            value = false;
+        }
         base.SetVisibleCore(value);
+    }
+
+    /// <summary>Load corre una sola vez, aunque la ventana arranque oculta y se muestre después.</summary>
+    protected override void OnLoad(EventArgs e)
+    {
+        if (cargado) return;
+        cargado = true;
+        base.OnLoad(e);
     }
 
     /// <summary>

@@ -85,7 +85,11 @@ app.Map("/ws", async ctx =>
         }
     }
     catch (Exception e) when (e is WebSocketException or OperationCanceledException) { }
-    finally { Console.WriteLine("-- equipo desconectado"); }
+    finally
+    {
+        if (actual == equipo) actual = null;
+        Console.WriteLine("-- equipo desconectado");
+    }
 });
 
 await app.StartAsync();
