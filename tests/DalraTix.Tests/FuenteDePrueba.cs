@@ -4,6 +4,7 @@ namespace DalraTix.Tests;
 sealed class FuenteDePrueba : IFuente
 {
     public readonly List<string> Llamadas = new();
+    public bool Iniciada { get; private set; }
 
     public bool Desatendido => false;
 
@@ -25,7 +26,11 @@ sealed class FuenteDePrueba : IFuente
     public void Pedir(string sid, string tecnico) => Pedido?.Invoke(sid, "10.0.0.5", tecnico, false);
     public void Empezar(string tecnico, string modo) => SesionInicio?.Invoke(tecnico, modo);
 
-    public void Iniciar() => Estado?.Invoke(true, "Listo");
+    public void Iniciar()
+    {
+        Iniciada = true;
+        Estado?.Invoke(true, "Listo");
+    }
     public void Aceptar(string sid) => Llamadas.Add("Aceptar " + sid);
     public void Rechazar(string sid) => Llamadas.Add("Rechazar " + sid);
     public void Cortar() => Llamadas.Add("Cortar");

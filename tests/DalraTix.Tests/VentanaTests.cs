@@ -32,6 +32,20 @@ public sealed class VentanaTests : IDisposable
             .Invoke(control, new object[] { new KeyEventArgs(tecla) });
 
     [Fact]
+    public void Minimizada_arranca_oculta_con_el_motor_andando_y_aparece_con_un_pedido()
+    {
+        var otra = new FuenteDePrueba();
+        using var oculta = new MainForm(otra, arrancarOculto: true);
+        oculta.Show();                 // lo que hace Application.Run
+        Procesar();
+        Assert.False(oculta.Visible);
+        Assert.True(otra.Iniciada);
+        otra.Pedir("s2", "Mesa de Ayuda");
+        Procesar();
+        Assert.True(oculta.Visible);
+    }
+
+    [Fact]
     public void Enter_acepta_el_pedido()
     {
         fuente.Pedir("s1", "Mesa de Ayuda");
