@@ -1,3 +1,4 @@
+// Parte del servidor sustituto (stand-in) de stubs/servidor: un equipo conectado por /ws.
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
