@@ -40,11 +40,15 @@ public sealed class Servicio : ServiceBase
             var exe = Path.GetFullPath(Config.ExeInstalado);
             var origen = Environment.ProcessPath!;
             Directory.CreateDirectory(carpeta);
-            File.Copy(origen, exe, true);
-            if (File.Exists(origen + ".config")) File.Copy(origen + ".config", exe + ".config", true);
-            foreach (var f in Directory.GetFiles(Path.GetDirectoryName(origen)!))
-                if (f.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) || Path.GetFileName(f) == "config.json")
-                    File.Copy(f, Path.Combine(carpeta, Path.GetFileName(f)), true);
+            // Si ya corre desde la carpeta instalada, los archivos están en su lugar.
+            if (!string.Equals(Path.GetFullPath(origen), exe, StringComparison.OrdinalIgnoreCase))
+            {
+                File.Copy(origen, exe, true);
+                if (File.Exists(origen + ".config")) File.Copy(origen + ".config", exe + ".config", true);
+                foreach (var f in Directory.GetFiles(Path.GetDirectoryName(origen)!))
+                    if (f.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) || Path.GetFileName(f) == "config.json")
+                        File.Copy(f, Path.Combine(carpeta, Path.GetFileName(f)), true);
+            }
             Config.CopiarIdentidadAlEquipo();
             if (Sc($"create {Config.NombreServicio} binPath= \"\\\"{exe}\\\" --servicio\" start= auto") != 0) return 1;
             using (var k = Registry.LocalMachine.CreateSubKey(ClaveInicio))
