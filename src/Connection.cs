@@ -25,6 +25,8 @@ public sealed class Connection : IDisposable
             try
             {
                 OnStatus?.Invoke(false, "Conectando…");
+                // El socket anterior (cerrado o caído) se libera antes de reemplazarlo.
+                ws?.Dispose();
                 ws = new ClientWebSocket();
                 // Sin keepalive, una caída silenciosa de la red deja el socket colgado para siempre
                 // y la ventana se queda «Sin conexión» hasta reiniciar.

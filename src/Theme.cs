@@ -62,7 +62,10 @@ internal static class Theme
         try
         {
             using var s = typeof(Theme).Assembly.GetManifestResourceStream("DalraTix.logo.png");
-            return s != null ? new Bitmap(s) : null;
+            if (s == null) return null;
+            // Un Bitmap leído de un stream lo necesita abierto; la copia no depende de él.
+            using var leido = new Bitmap(s);
+            return new Bitmap(leido);
         }
         catch { return null; }
     }
