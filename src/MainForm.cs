@@ -368,7 +368,6 @@ public sealed class MainForm : Form
                         Positions = new[] { 0f, 0.5f, 1f }
                     }
                 };
-                g.TranslateTransform(0, 0);
                 g.FillPolygon(brillo, new[] { new PointF(x + ancho * 0.3f, 0), new PointF(x + ancho, 0),
                                                 new PointF(x + ancho * 0.7f, c.Height), new PointF(x, c.Height) });
                 g.Restore(estado);
@@ -434,7 +433,7 @@ public sealed class MainForm : Form
         fuente.Estado += (ok, t) => Ui(() => { conectado = ok; textoEstado = t; Refrescar(); });
         // Tray tooltip text is length-limited by Windows Forms. The name plus a formatted ID must
         // stay short enough to fit.
-        fuente.IdCambio += nid => Ui(() => { id = nid; tarjeta.Invalidate(); tray.Text = AppInfo.Name + $" · ID {Config.FormatId(nid)}";; });
+        fuente.IdCambio += nid => Ui(() => { id = nid; tarjeta.Invalidate(); tray.Text = AppInfo.Name + $" · ID {Config.FormatId(nid)}"; });
         fuente.Pedido += (sid, ip, tec, auto) => Ui(() => MostrarPedido(sid, ip, tec));
         fuente.SesionInicio += (tec, modo) => Ui(() => EmpezarSesion(tec, modo));
         fuente.SesionFin += motivo => Ui(() => TerminarSesion(motivo));
@@ -740,7 +739,7 @@ public sealed class MainForm : Form
             using var path = new GraphicsPath();
             // Three corners are rounded at S(16) and the tail corner at S(4). For the user's own
             // messages the tail is bottom-right, and for received ones it is bottom-left.
-            float r1 = mio ? a : a, r2 = a, br = mio ? aCola : a, bl = mio ? a : aCola;
+            float r1 = a, r2 = a, br = mio ? aCola : a, bl = mio ? a : aCola;
             path.AddArc(r.X, r.Y, r1 * 2, r1 * 2, 180, 90);
             path.AddArc(r.Right - r2 * 2, r.Y, r2 * 2, r2 * 2, 270, 90);
             path.AddArc(r.Right - br * 2, r.Bottom - br * 2, br * 2, br * 2, 0, 90);
