@@ -542,7 +542,7 @@ public sealed class MainForm : Form
         Brillo(g, new RectangleF(-c.Width * .45f, -c.Height * .6f, c.Width * 1.2f, c.Height * 1.4f),
                Color.FromArgb(140, 0x3B, 0x2B, 0xD9));
         Brillo(g, new RectangleF(c.Width * .45f, c.Height * .35f, c.Width * .95f, c.Height * 1.1f),
-               Color.FromArgb(110, 0xFF, 0x20, 0x3C));
+               Color.FromArgb(110, Theme.Rojo));
         g.Restore(estado);
 
         using var fTit = Fuentes.F(600, 8.5f);
@@ -767,7 +767,7 @@ public sealed class MainForm : Form
     private void PintarPedido(Graphics g, Lienzo c)
     {
         if (fotoFondo != null) g.DrawImage(fotoFondo, 0, 0, c.Width, c.Height);
-        using (var difuminar = new SolidBrush(Color.FromArgb(110, 10, 14, 39)))
+        using (var difuminar = new SolidBrush(Color.FromArgb(110, Theme.Ink)))
             g.FillRectangle(difuminar, 0, 0, c.Width, c.Height);
 
         // The white sheet holds the top S(330) of the overlay. It is extended S(30) below the edge
@@ -1228,10 +1228,10 @@ public sealed class MainForm : Form
     // Verde para el estado "listo"
     private static readonly Color Verde = Color.FromArgb(0x14, 0x6C, 0x3C);
     private static readonly Color VerdeFondo = Color.FromArgb(0xF1, 0xFA, 0xF4);
-    private static readonly Color VerdePunto = Color.FromArgb(0x1F, 0x9D, 0x55);
+    private static readonly Color VerdePunto = Theme.Ok;
     // Ámbar para "conectando"
     private static readonly Color AmbarFondo = Color.FromArgb(0xFF, 0xF7, 0xE8);
     private static readonly Color Ambar = Color.FromArgb(0x96, 0x5A, 0x00);
-    private static readonly Color AmbarPunto = Color.FromArgb(0xE8, 0xA3, 0x3A);
+    private static readonly Color AmbarPunto = Theme.Aviso;
     private static readonly Color Lila = Color.FromArgb(0xF3, 0xF2, 0xFC);
 }
